@@ -8,9 +8,9 @@ if (args.Length == 0)
     return 1;
 }
 
-byte[] nalUnit = Convert.FromHexString(args[0]);
 try
 {
+    byte[] nalUnit = Convert.FromHexString(args[0]);
     (int, byte[])? insertion = BitstreamHelpers.GetVuiInsertion(nalUnit.AsSpan(1));
     if (insertion == null)
     {
