@@ -83,8 +83,15 @@ namespace MiscHelpers
                 uint seqScalingMatrixPresentFlag = Read(nalu, ref pos, 1);
                 if (seqScalingMatrixPresentFlag == 1)
                 {
-                    // seq_scaling_list_present_flag
-                    Read(nalu, ref pos, chromaFormatIdc != 3 ? 8 : 12);
+                    for (int i = 0; i < (chromaFormatIdc != 3 ? 8 : 12); i++)
+                    {
+                        // seq_scaling_list_present_flag[i]
+                        if (Read(nalu, ref pos, 1) == 0)
+                            continue;
+                        // scaling_list(): delta_scale until nextScale is 0; lastScale equals nextScale until then
+                        for (int j = 0, nextScale = 8; j < (i < 6 ? 16 : 64) && nextScale != 0; j++)
+                            nextScale = (nextScale + ReadSignedExpGol(nalu, ref pos) + 256) % 256;
+                    }
                 }
             }
 
@@ -284,6 +291,12 @@ namespace MiscHelpers
                 throw new FormatException("Code too long.");
 
             return Read(nalu, ref pos, leadingZeroCount) - 1;
+        }
+
+        private static int ReadSignedExpGol(ReadOnlySpan<byte> nalu, ref int pos)
+        {
+            uint codeNum = ReadExpGol(nalu, ref pos);
+            return (codeNum & 1) == 1 ? (int)((codeNum + 1) / 2) : -(int)(codeNum / 2);
         }
 
         private static (uint, int) ToExpGol(uint v)

@@ -13,6 +13,7 @@ namespace ExtractCore.Tests
         [InlineData("640028ace401e0113f68", "640028ace401e0113f700da0804258")] // High 1920x1080 interlaced, level 4.0: 4
         [InlineData("42100bed0589c8", "42100bed0589d00da0804258")] // Baseline level 1b: 4
         [InlineData("64101facda0280be40", "64101facda0280be806d04021c")] // High with constraint_set3_flag: 0
+        [InlineData("64001ead80f001fcbfffe108ffffffffffffffffed01687b20", "64001ead80f001fcbfffe108ffffffffffffffffed01687b4036820109e0")] // High 720x480, level 3.0, scaling lists 0, 1, 6 and 7 present: 6
         [InlineData("4d401ed0a88438a40b04b2", "4d401ed0a88438a40b04b4036820108460")] // Main, pic_order_cnt_type 1: 16
         [InlineData("42c028ed000004000003020c80", "42c028ed000004000003020d00da080438")] // emulation-prevention byte: 0
         public void AddsVuiToSpsWithoutOne(string input, string patched)
