@@ -194,18 +194,18 @@ namespace MiscHelpers
             else
             {
                 // MaxDpbMbs / ((pic_width_in_mbs_minus1 + 1) * (pic_height_in_map_units_minus1 + 1) * (frame_mbs_only_flag ? 1 : 2))
-                uint maxStoredFrames;
+                uint maxDpbMbs;
                 ulong picWidthInMbs = (ulong)picWidthInMbCountMinus1 + 1;
                 ulong picHeightInMbs = (2 - frameMbsOnlyFlag) * ((ulong)picHeightInMapUnitsMinus1 + 1);
                 if (picWidthInMbs > uint.MaxValue / picHeightInMbs)
                     throw new FormatException("Incorrect format.");
-                uint picSizeInMbS = (uint)(picWidthInMbs * picHeightInMbs);
+                uint picSizeInMbs = (uint)(picWidthInMbs * picHeightInMbs);
                 if (levelIdc == 11 && constraintSet3Flag == 1)
-                    maxStoredFrames = 396;
-                else if (!MaxDpbMbsTable.TryGetValue(levelIdc, out maxStoredFrames))
+                    maxDpbMbs = 396;
+                else if (!MaxDpbMbsTable.TryGetValue(levelIdc, out maxDpbMbs))
                     throw new FormatException("Incorrect format.");
 
-                maxDecFrameBuffering = Math.Min(maxStoredFrames / picSizeInMbS, 16);
+                maxDecFrameBuffering = Math.Min(maxDpbMbs / picSizeInMbs, 16);
             }
 
             (uint, int) expGol = ToExpGol(maxDecFrameBuffering);
