@@ -213,9 +213,9 @@ namespace MiscHelpers
             // max_dec_frame_buffering
             Append(ref vui, ref vuiLength, expGol.Item1, expGol.Item2);
 
-            int remainingBitIndex = vuiFlagPos / 8;
+            int remainingByteIndex = vuiFlagPos / 8;
             int remainingBitLength = vuiFlagPos % 8;
-            byte remainingBits = nalu[remainingBitIndex];
+            byte remainingBits = nalu[remainingByteIndex];
             ulong newData = 0;
             int newLength = 0;
 
@@ -236,7 +236,7 @@ namespace MiscHelpers
                 final.Add(eachByte);
             }
 
-            return (remainingBitIndex, final.ToArray());
+            return (remainingByteIndex, final.ToArray());
         }
 
         private static uint GetCurrentBit(ReadOnlySpan<byte> nalu, int pos)
