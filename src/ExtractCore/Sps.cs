@@ -306,9 +306,9 @@ namespace MiscHelpers
             for (temp = v + 1; temp != 0; temp >>= 1)
                 bitLength++;
 
-            int zeroLength = 2 * bitLength - 1;
+            int codeLength = 2 * bitLength - 1;
 
-            return (v + 1, zeroLength);
+            return (v + 1, codeLength);
         }
 
         private static void Append(ref ulong vui, ref int vuiLength, ulong code, int codeLength)
