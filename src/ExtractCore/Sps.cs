@@ -124,7 +124,7 @@ namespace MiscHelpers
             // gaps_in_frame_num_value_allowed_flag
             Read(nalu, ref pos, 1);
             // pic_width_in_mbs_minus_1
-            uint picWidthInMbCountMinus1 = ReadExpGol(nalu, ref pos);
+            uint picWidthInMbsMinus1 = ReadExpGol(nalu, ref pos);
             // pic_height_in_map_units_minus_1
             uint picHeightInMapUnitsMinus1 = ReadExpGol(nalu, ref pos);
             // frame_mbs_only_flag
@@ -162,8 +162,8 @@ namespace MiscHelpers
             if (byteIndex != nalu.Length - 1)
                 throw new FormatException("Incorrect format.");
 
-            uint latestByte = nalu[byteIndex];
-            if ((latestByte << bitIndex & 0xff) != 0x80)
+            uint lastByte = nalu[byteIndex];
+            if ((lastByte << bitIndex & 0xff) != 0x80)
                 throw new FormatException("Incorrect format.");
 
             ulong vui = 0;
@@ -195,7 +195,7 @@ namespace MiscHelpers
             {
                 // MaxDpbMbs / ((pic_width_in_mbs_minus1 + 1) * (pic_height_in_map_units_minus1 + 1) * (frame_mbs_only_flag ? 1 : 2))
                 uint maxDpbMbs;
-                ulong picWidthInMbs = (ulong)picWidthInMbCountMinus1 + 1;
+                ulong picWidthInMbs = (ulong)picWidthInMbsMinus1 + 1;
                 ulong picHeightInMbs = (2 - frameMbsOnlyFlag) * ((ulong)picHeightInMapUnitsMinus1 + 1);
                 if (picWidthInMbs > uint.MaxValue / picHeightInMbs)
                     throw new FormatException("Incorrect format.");
