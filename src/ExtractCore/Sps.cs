@@ -208,10 +208,10 @@ namespace MiscHelpers
                 maxDecFrameBuffering = Math.Min(maxDpbMbs / picSizeInMbs, 16);
             }
 
-            (uint, int) expGol = ToExpGol(maxDecFrameBuffering);
+            (uint code, int codeLength) = ToExpGol(maxDecFrameBuffering);
 
             // max_dec_frame_buffering
-            Append(ref vui, ref vuiLength, expGol.Item1, expGol.Item2);
+            Append(ref vui, ref vuiLength, code, codeLength);
 
             int remainingByteIndex = vuiFlagPos / 8;
             int remainingBitLength = vuiFlagPos % 8;
@@ -232,8 +232,7 @@ namespace MiscHelpers
             List<byte> final = new List<byte>();
             for (int i = 0; i < newLength; i += 8)
             {
-                byte eachByte = (byte)((newData << i) >> 56);
-                final.Add(eachByte);
+                final.Add((byte)((newData << i) >> 56));
             }
 
             return (remainingByteIndex, final.ToArray());
@@ -302,8 +301,7 @@ namespace MiscHelpers
         private static (uint, int) ToExpGol(uint v)
         {
             int bitLength = 0;
-            uint temp;
-            for (temp = v + 1; temp != 0; temp >>= 1)
+            for (uint temp = v + 1; temp != 0; temp >>= 1)
                 bitLength++;
 
             int codeLength = 2 * bitLength - 1;
