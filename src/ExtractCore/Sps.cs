@@ -169,22 +169,20 @@ namespace MiscHelpers
             ulong vui = 0;
             int vuiLength = 0;
 
-            // aspect_ratio_info_present_flag
+            // aspect_ratio_info_present_flag to pic_struct_present_flag
             Append(ref vui, ref vuiLength, 0, 8);
-            // overscan_info_present_flag
-            Append(ref vui, ref vuiLength, 1, 1);
-            // video_signal_type_present_flag
-            Append(ref vui, ref vuiLength, 1, 1);
-            // video_format
-            Append(ref vui, ref vuiLength, 3, 3);
-            // video_full_range_flag
-            Append(ref vui, ref vuiLength, 2, 3);
-            // colour_primaries, transfer_characteristics and matrix_coefficients:
-            // available: 1 (ITU-R BT.709), 9 (ITU-R BT.2020), 16 (ITU-R BT.2100, PQ)
-            // unavailable: 2 (Unspecified Image Characteristics)
-            Append(ref vui, ref vuiLength, 16, 9);
-            Append(ref vui, ref vuiLength, 16, 9);
             // bitstream_restriction_flag
+            Append(ref vui, ref vuiLength, 1, 1);
+            // motion_vectors_over_pic_boundaries_flag
+            Append(ref vui, ref vuiLength, 1, 1);
+            // max_bytes_per_pic_denom
+            Append(ref vui, ref vuiLength, 3, 3);
+            // max_bits_per_mb_denom
+            Append(ref vui, ref vuiLength, 2, 3);
+            // log2_max_mv_length_horizontal and log2_max_mv_length_vertical
+            Append(ref vui, ref vuiLength, 16, 9);
+            Append(ref vui, ref vuiLength, 16, 9);
+            // max_num_reorder_frames
             Append(ref vui, ref vuiLength, 1, 1);
 
             // max_dec_frame_buffering
