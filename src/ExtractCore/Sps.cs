@@ -112,8 +112,8 @@ namespace MiscHelpers
                     ReadExpGol(nalu, ref pos);
                     // offset_for_top_to_bottom_field
                     ReadExpGol(nalu, ref pos);
-                    uint numReferenceFrames = ReadExpGol(nalu, ref pos);
-                    for (int i = 0; i < numReferenceFrames; i++)
+                    uint numRefFramesInPicOrderCntCycle = ReadExpGol(nalu, ref pos);
+                    for (int i = 0; i < numRefFramesInPicOrderCntCycle; i++)
                         // offset_for_ref_frame[i]
                         ReadExpGol(nalu, ref pos);
                     break;
