@@ -123,9 +123,9 @@ namespace MiscHelpers
             ReadExpGol(nalu, ref pos);
             // gaps_in_frame_num_value_allowed_flag
             Read(nalu, ref pos, 1);
-            // pic_width_in_mbs_minus_1
+            // pic_width_in_mbs_minus1
             uint picWidthInMbsMinus1 = ReadExpGol(nalu, ref pos);
-            // pic_height_in_map_units_minus_1
+            // pic_height_in_map_units_minus1
             uint picHeightInMapUnitsMinus1 = ReadExpGol(nalu, ref pos);
             // frame_mbs_only_flag
             uint frameMbsOnlyFlag = Read(nalu, ref pos, 1);
